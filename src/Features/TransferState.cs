@@ -1,0 +1,3 @@
+namespace RemoteDesk.App.Features;
+
+public enum TransferState { Waiting, Running, Completed, Failed }

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace RemoteDesk.App;
+
+public sealed class MainWindow : Window
+{
+    public MainWindow(AppSettings settings) => throw new NotImplementedException();
+}

@@ -1,0 +1,2 @@
+// Stand-in for the rendezvous/relay and licence server (section B fills it).
+throw new NotImplementedException();
