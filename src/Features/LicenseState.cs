@@ -1,3 +1,5 @@
+using RemoteDesk.Common.Licensing;
+
 namespace RemoteDesk.App.Features;
 
 /// <summary>Sunucunun bildirdiği lisans durumu; sunucu aksini söyleyene kadar ücretsiz plan.</summary>
@@ -19,7 +21,28 @@ public sealed class LicenseState
     public bool Ok { get; set; }
     public string Message { get; set; } = "";
 
-    public static LicenseState Current => throw new NotImplementedException();
-    public static bool Known => throw new NotImplementedException();
+    private static volatile LicenseState _current = new()
+    {
+        Plan = Plans.Free.Code,
+        PlanName = Plans.Free.Name,
+        Sessions = Plans.Free.Sessions,
+        AddressBook = Plans.Free.AddressBook,
+        HistoryDays = Plans.Free.HistoryDays,
+        Users = Plans.Free.Users,
+    };
+    private static volatile bool _known;
+
+    public static LicenseState Current => _current;
+    /// <summary>Sunucu en az bir kez cevap verdi.</summary>
+    public static bool Known => _known;
+    /// <summary>Her güncellemeden sonra (UI iş parçacığında olmayabilir).</summary>
     public static event Action? Changed;
+
+    /// <summary>Sunucunun LicenseInfo cevabı (ServerConnection çağırır).</summary>
+    public static void Update(LicenseState state)
+    {
+        _current = state;
+        _known = true;
+        Changed?.Invoke();
+    }
 }
