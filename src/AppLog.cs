@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace RemoteDesk.App;
 
 public static class AppLog
