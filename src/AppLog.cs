@@ -1,5 +1,3 @@
-using System.IO;
-
 namespace RemoteDesk.App;
 
 public static class AppLog
