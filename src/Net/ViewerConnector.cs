@@ -1,4 +1,6 @@
 using System.Security.Cryptography;
+using RemoteDesk.Common.Protocol;
+using RemoteDesk.Common.Security;
 
 namespace RemoteDesk.App.Net;
 
@@ -12,7 +14,49 @@ public sealed class ViewerConnectException(string message) : Exception(message);
 /// </summary>
 public static class ViewerConnector
 {
-    public static Task<SessionChannel> ConnectAsync(ServerConnection server, AppSettings settings, ECDsa identity,
+    /// <summary>Karşı taraftaki kullanıcının onay vermesi zaman alabilir.</summary>
+    private static readonly TimeSpan AnswerTimeout = TimeSpan.FromMinutes(2);
+
+    public static async Task<SessionChannel> ConnectAsync(ServerConnection server, AppSettings settings, ECDsa identity,
         string targetId, string password, Action<string> verificationCode, CancellationToken ct = default)
-        => throw new NotImplementedException();
+    {
+        ConnectResult result;
+        try { result = await server.ConnectToAsync(targetId, ct); }
+        catch (Exception ex) when (!ct.IsCancellationRequested)
+        {
+            throw new ViewerConnectException("Sunucuya ulaşılamadı: " + ex.Message);
+        }
+        if (!result.Ok)
+            throw new ViewerConnectException(result.Reason);
+
+        SessionChannel? channel = null;
+        try
+        {
+            channel = await SessionChannel.JoinAsync(settings, identity, result.SessionId, SessionRole.Viewer, result.HostKey, ct);
+            verificationCode(channel.VerificationCode);
+
+            await channel.Packets.SendAsync(PacketType.Authenticate, PacketPayload.Build(w => w.Write(password ?? "")), ct);
+            var answer = await PacketPayload.ReadRequiredAsync(channel.Packets, PacketType.Authenticated, AnswerTimeout, ct);
+            var r = answer.Reader();
+            var ok = r.ReadBoolean();
+            var message = r.ReadString();
+            if (!ok)
+                throw new ViewerConnectException(string.IsNullOrEmpty(message) ? "Karşı taraf bağlantıyı reddetti." : message);
+            return channel;
+        }
+        catch (Exception ex)
+        {
+            channel?.Dispose();
+            // Kullanıcı vazgeçtiyse iptal olduğu gibi döner; diğer her hata kullanıcıya gösterilecek mesaja dönüşür.
+            if (ex is ViewerConnectException || (ex is OperationCanceledException && ct.IsCancellationRequested))
+                throw;
+            throw new ViewerConnectException(ex switch
+            {
+                SessionSecurityException => "Güvenlik doğrulaması başarısız, bağlantı kesildi: " + ex.Message,
+                TimeoutException => "Karşı taraf zamanında yanıt vermedi.",
+                EndOfStreamException => "Karşı taraf bağlantıyı kapattı.",
+                _ => "Oturum kurulamadı: " + ex.Message,
+            });
+        }
+    }
 }

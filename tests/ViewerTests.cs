@@ -1,0 +1,92 @@
+using System.Security.Cryptography;
+using RemoteDesk.App;
+using RemoteDesk.App.Net;
+using RemoteDesk.Common.Protocol;
+using RemoteDesk.Common.Security;
+using RemoteDesk.Server;
+using Xunit;
+
+namespace RemoteDesk.Tests;
+
+/// <summary>İzleyicinin bağlanması sunucu yerine geçen RelayServer üzerinden; host tarafını test oynar.</summary>
+public sealed class ViewerTests : IAsyncLifetime
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("rd-viewer-").FullName;
+    private readonly List<IDisposable> _owned = [];
+    private RelayServer _server = null!;
+
+    public async Task InitializeAsync() => _server = await RelayServer.StartAsync(0, Path.Combine(_dir, "server"));
+
+    public Task DisposeAsync()
+    {
+        lock (_owned) foreach (var item in _owned) item.Dispose();
+        _server.Dispose();
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+        return Task.CompletedTask;
+    }
+
+    private async Task<(ServerConnection Server, AppSettings Settings, ECDsa Key)> OnlineAsync(string name)
+    {
+        var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var settings = AppSettings.LoadFromFolder(Path.Combine(_dir, name), "test");
+        settings.ServerPort = _server.Port;
+        var server = new ServerConnection(settings, key);
+        lock (_owned) _owned.Add(server);
+        server.Start();
+        for (var i = 0; i < 200 && !server.IsOnline; i++) await Task.Delay(50);
+        Assert.True(server.IsOnline);
+        return (server, settings, key);
+    }
+
+    /// <summary>Host, HostEngine gibi isteği kabul edip kanala katılır; şifreyi <paramref name="answer"/> cevaplar.</summary>
+    private async Task<(ServerConnection, AppSettings, ECDsa)> HostAsync(Func<SessionChannel, string, Task> answer)
+    {
+        var (host, settings, key) = await OnlineAsync("host");
+        host.IncomingRequest += (id, _, viewerKey, _, _) => _ = Task.Run(async () =>
+        {
+            await host.RespondAsync(id, true);
+            var channel = await SessionChannel.JoinAsync(settings, key, id, SessionRole.Host, viewerKey);
+            lock (_owned) _owned.Add(channel);
+            var auth = await PacketPayload.ReadRequiredAsync(channel.Packets, PacketType.Authenticate, TimeSpan.FromSeconds(10));
+            await answer(channel, auth.Reader().ReadString());
+        });
+        return (host, settings, key);
+    }
+
+    [Fact]
+    public async Task WrongPasswordBringsTheHostsMessage_AndTheRightOneOpensTheSession()
+    {
+        var (host, _, _) = await HostAsync(async (channel, password) =>
+        {
+            var ok = password == "doğru";
+            await channel.Packets.SendAsync(PacketType.Authenticated, PacketPayload.Build(w => { w.Write(ok); w.Write(ok ? "" : "Şifre hatalı."); }));
+            if (ok) await channel.Packets.SendAsync(PacketType.Chat, PacketPayload.Build(w => w.Write("merhaba")));
+        });
+        var (viewer, settings, key) = await OnlineAsync("viewer");
+
+        string? code = null;
+        var ex = await Assert.ThrowsAsync<ViewerConnectException>(() =>
+            ViewerConnector.ConnectAsync(viewer, settings, key, host.Id, "yanlış", c => code = c));
+        Assert.Equal("Şifre hatalı.", ex.Message);
+        Assert.False(string.IsNullOrEmpty(code));
+
+        using var session = await ViewerConnector.ConnectAsync(viewer, settings, key, host.Id, "doğru", _ => { });
+        var packet = await session.Packets.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(PacketType.Chat, packet.Type);
+        Assert.Equal("merhaba", packet.Reader().ReadString());
+    }
+
+    [Fact]
+    public async Task RefusalsAndAHostThatHangsUpComeBackAsViewerConnectException()
+    {
+        var (host, _, _) = await HostAsync((channel, _) => { channel.Dispose(); return Task.CompletedTask; });
+        var (viewer, settings, key) = await OnlineAsync("viewer");
+
+        await Assert.ThrowsAsync<ViewerConnectException>(() =>
+            ViewerConnector.ConnectAsync(viewer, settings, key, host.Id, "", _ => { }).WaitAsync(TimeSpan.FromSeconds(20)));
+
+        var offline = await Assert.ThrowsAsync<ViewerConnectException>(() =>
+            ViewerConnector.ConnectAsync(viewer, settings, key, "000000000", "", _ => { }));
+        Assert.NotEmpty(offline.Message);
+    }
+}
