@@ -181,6 +181,7 @@ public partial class RemoteWindow : Window
         _cts.Cancel();
         _outbox.Writer.TryComplete();
         _channel?.Dispose();
+        _files?.Dispose();
         if (_entry != null) _history?.Finish(_entry);
         ClipboardMonitor.Changed -= OnClipboardChanged;
         if (_chat != null)
