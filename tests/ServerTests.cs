@@ -10,47 +10,8 @@ using Xunit;
 
 namespace RemoteDesk.Tests;
 
-/// <summary>Sunucunun yerine geçen RelayServer 127.0.0.1'de boş bir portta; istemciler geçici klasörlerde.</summary>
-public sealed class ServerTests : IAsyncLifetime
+public sealed class ServerTests : RelayTestBase
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("rd-server-").FullName;
-    private readonly List<IDisposable> _owned = [];
-    private RelayServer _server = null!;
-
-    public async Task InitializeAsync() => _server = await RelayServer.StartAsync(0, Path.Combine(_dir, "server"));
-
-    public Task DisposeAsync()
-    {
-        foreach (var item in _owned) item.Dispose();
-        _server.Dispose();
-        try { Directory.Delete(_dir, true); } catch (IOException) { }
-        return Task.CompletedTask;
-    }
-
-    private AppSettings Settings(string name)
-    {
-        var settings = AppSettings.LoadFromFolder(Path.Combine(_dir, name), "test");
-        settings.ServerPort = _server.Port;
-        return settings;
-    }
-
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(50);
-        Assert.True(condition());
-    }
-
-    private async Task<(ServerConnection Server, AppSettings Settings, ECDsa Key)> OnlineAsync(string name, ECDsa? key = null)
-    {
-        key ??= ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var settings = Settings(name);
-        var server = new ServerConnection(settings, key);
-        _owned.Add(server);
-        server.Start();
-        await Until(() => server.IsOnline);
-        return (server, settings, key);
-    }
-
     [Fact]
     public async Task TwoClientsRegister_AndAKeyKeepsItsId()
     {
@@ -87,8 +48,8 @@ public sealed class ServerTests : IAsyncLifetime
         var hostJoin = SessionChannel.JoinAsync(hostSettings, hostKey, request.Id, SessionRole.Host, request.Key);
         var viewerChannel = await SessionChannel.JoinAsync(viewerSettings, viewerKey, result.SessionId, SessionRole.Viewer, result.HostKey);
         var hostChannel = await hostJoin;
-        _owned.Add(hostChannel);
-        _owned.Add(viewerChannel);
+        Own(hostChannel);
+        Own(viewerChannel);
         Assert.Equal(hostChannel.VerificationCode, viewerChannel.VerificationCode);
         Assert.Equal(CryptoUtil.Fingerprint(viewerKey.ExportSubjectPublicKeyInfo()), hostChannel.PeerFingerprint);
 

@@ -9,35 +9,8 @@ using Xunit;
 namespace RemoteDesk.Tests;
 
 /// <summary>İzleyicinin bağlanması sunucu yerine geçen RelayServer üzerinden; host tarafını test oynar.</summary>
-public sealed class ViewerTests : IAsyncLifetime
+public sealed class ViewerTests : RelayTestBase
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("rd-viewer-").FullName;
-    private readonly List<IDisposable> _owned = [];
-    private RelayServer _server = null!;
-
-    public async Task InitializeAsync() => _server = await RelayServer.StartAsync(0, Path.Combine(_dir, "server"));
-
-    public Task DisposeAsync()
-    {
-        lock (_owned) foreach (var item in _owned) item.Dispose();
-        _server.Dispose();
-        try { Directory.Delete(_dir, true); } catch (IOException) { }
-        return Task.CompletedTask;
-    }
-
-    private async Task<(ServerConnection Server, AppSettings Settings, ECDsa Key)> OnlineAsync(string name)
-    {
-        var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var settings = AppSettings.LoadFromFolder(Path.Combine(_dir, name), "test");
-        settings.ServerPort = _server.Port;
-        var server = new ServerConnection(settings, key);
-        lock (_owned) _owned.Add(server);
-        server.Start();
-        for (var i = 0; i < 200 && !server.IsOnline; i++) await Task.Delay(50);
-        Assert.True(server.IsOnline);
-        return (server, settings, key);
-    }
-
     /// <summary>Host, HostEngine gibi isteği kabul edip kanala katılır; şifreyi <paramref name="answer"/> cevaplar.</summary>
     private async Task<(ServerConnection, AppSettings, ECDsa)> HostAsync(Func<SessionChannel, string, Task> answer)
     {
@@ -46,7 +19,7 @@ public sealed class ViewerTests : IAsyncLifetime
         {
             await host.RespondAsync(id, true);
             var channel = await SessionChannel.JoinAsync(settings, key, id, SessionRole.Host, viewerKey);
-            lock (_owned) _owned.Add(channel);
+            Own(channel);
             var auth = await PacketPayload.ReadRequiredAsync(channel.Packets, PacketType.Authenticate, TimeSpan.FromSeconds(10));
             await answer(channel, auth.Reader().ReadString());
         });
