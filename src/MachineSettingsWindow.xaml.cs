@@ -15,7 +15,7 @@ public sealed partial class MachineSettingsWindow : Window
         }
     }
 
-    private readonly AppSettings _settings;
+    private AppSettings _settings;
 
     public MachineSettingsWindow()
     {
@@ -37,8 +37,9 @@ public sealed partial class MachineSettingsWindow : Window
 
     private void Save_Click(object sender, RoutedEventArgs e)
     {
-        // Kaydetmeden önce diskteki son hâl okunur; çalışan hizmetin yazdıkları (sunucu parmak izi) ezilmesin.
-        _settings.Reload();
+        // Kaydetmeden önce diskteki son hâl yeniden yüklenir; çalışan hizmetin yazdıkları (kimlik
+        // anahtarı, sunucu parmak izi) ezilmesin. Reload kimlik anahtarını almadığı için yetmez.
+        _settings = AppSettings.LoadMachine();
         if (PasswordBox.Password.Length > 0)
             _settings.SetPassword(PasswordBox.Password);
         _settings.AllowClipboard = AllowClipboardBox.IsChecked == true;
@@ -54,7 +55,7 @@ public sealed partial class MachineSettingsWindow : Window
         if (!UcDialog.Confirm(this, "Şifre kaldırılsın mı?",
                 "Hizmet artık şifreyle gelen bağlantıları kabul etmez.", "Kaldır", "Vazgeç", danger: true))
             return;
-        _settings.Reload();
+        _settings = AppSettings.LoadMachine();
         _settings.SetPassword("");
         ShowPasswordState();
     }

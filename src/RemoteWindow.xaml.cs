@@ -58,6 +58,8 @@ public partial class RemoteWindow : Window
     // Yalnızca okuma döngüsünde: çözücü ve kare tamponu.
     private H264Decoder? _decoder;
     private byte[] _frame = [];
+    /// <summary>Önceki çözülen kare: yalnız ondan farklı kutucuklar yazılır.</summary>
+    private byte[] _previous = [];
     private int _width, _height;
     private bool _keyFrameRequested;
 
@@ -266,7 +268,7 @@ public partial class RemoteWindow : Window
                     try { _decoder = new H264Decoder(); }
                     catch (Exception ex) { AppLog.Write("H.264 çözücü açılamadı: " + ex.Message); }
                 }
-                (_width, _height, _frame, _keyFrameRequested) = (w, h, new byte[w * h * 4], false);
+                (_width, _height, _frame, _previous, _keyFrameRequested) = (w, h, new byte[w * h * 4], [], false);
                 Dispatcher.Invoke(() => ResetPicture(w, h, monitor));
                 break;
             }
@@ -279,7 +281,7 @@ public partial class RemoteWindow : Window
                 try
                 {
                     if (_decoder.Decode(data, _width, _height, _frame))
-                        Dispatcher.Invoke(() => Paint(0, 0, _width, _height, _frame));
+                        PaintDecoded();
                 }
                 catch (Exception ex)
                 {
@@ -370,6 +372,37 @@ public partial class RemoteWindow : Window
         // Biçim değişikliğiyle yarışan eski bir karo yeni resmin dışına düşebilir; o zaman atlanır.
         if (_bitmap is null || x < 0 || y < 0 || x + w > _bitmap.PixelWidth || y + h > _bitmap.PixelHeight) return;
         _bitmap.WritePixels(new Int32Rect(x, y, w, h), pixels, w * 4, 0);
+    }
+
+    /// <summary>
+    /// Çözülen karenin yalnız önceki kareden farklı 64×64 kutucuklarını yazar; durağan yerlere
+    /// gelmiş kayıpsız PNG kutucukları (RefineTile) böylece korunur. Okuma döngüsünde çalışır.
+    /// </summary>
+    private void PaintDecoded()
+    {
+        const int size = RefineTracker.TileSize;
+        var stride = _width * 4;
+        var first = _previous.Length != _frame.Length;
+        if (first) _previous = new byte[_frame.Length];
+        var tiles = new List<(int X, int Y, int W, int H, byte[] Pixels)>();
+        for (var ty = 0; ty < _height; ty += size)
+        {
+            for (var tx = 0; tx < _width; tx += size)
+            {
+                int w = Math.Min(size, _width - tx), h = Math.Min(size, _height - ty);
+                var changed = first;
+                for (var y = ty; !changed && y < ty + h; y++)
+                    changed = !_frame.AsSpan(y * stride + tx * 4, w * 4).SequenceEqual(_previous.AsSpan(y * stride + tx * 4, w * 4));
+                if (!changed) continue;
+                var pixels = new byte[w * h * 4];
+                for (var y = 0; y < h; y++)
+                    Buffer.BlockCopy(_frame, (ty + y) * stride + tx * 4, pixels, y * w * 4, w * 4);
+                tiles.Add((tx, ty, w, h, pixels));
+            }
+        }
+        Buffer.BlockCopy(_frame, 0, _previous, 0, _frame.Length);
+        if (tiles.Count > 0)
+            Dispatcher.Invoke(() => { foreach (var t in tiles) Paint(t.X, t.Y, t.W, t.H, t.Pixels); });
     }
 
     /// <summary>JPEG ya da PNG karoyu Bgr32 piksellere çözer; çözülemezse null.</summary>
