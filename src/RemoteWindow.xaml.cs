@@ -65,8 +65,7 @@ public partial class RemoteWindow : Window
 
     // Pano: son eşitlenen metin (iki yönde de) ve hosttan gelen pano dosyaları.
     private string? _clipboardText;
-    private readonly HashSet<Guid> _clipboardPending = new();
-    private readonly StringCollection _clipboardFiles = new();
+    private readonly ClipboardFileGroup _clipboardFiles = new();
 
     /// <summary>Ana pencerenin Bağlan düğmesi: ID'ye bağlanır, oturumu bu pencerede açar.</summary>
     public static void Connect(Window owner, ServerConnection server, AppSettings settings, ECDsa identity,
@@ -482,6 +481,14 @@ public partial class RemoteWindow : Window
     private void SendMouse(MouseAction action, int x, int y, int wheel = 0)
         => Send(PacketType.Mouse, PacketPayload.Build(w => { w.Write((byte)action); w.Write(x); w.Write(y); w.Write(wheel); }));
 
+    private static MouseAction? ButtonAction(MouseButton button, bool down) => button switch
+    {
+        MouseButton.Left => down ? MouseAction.LeftDown : MouseAction.LeftUp,
+        MouseButton.Right => down ? MouseAction.RightDown : MouseAction.RightUp,
+        MouseButton.Middle => down ? MouseAction.MiddleDown : MouseAction.MiddleUp,
+        _ => null,
+    };
+
     private void RemoteImage_MouseMove(object sender, MouseEventArgs e)
     {
         if (!RemotePoint(e, out var x, out var y) || (x == _lastX && y == _lastY)) return;
@@ -492,33 +499,17 @@ public partial class RemoteWindow : Window
     private void RemoteImage_MouseDown(object sender, MouseButtonEventArgs e)
     {
         RemoteImage.Focus();
-        if (!RemotePoint(e, out var x, out var y)) return;
-        MouseAction? action = e.ChangedButton switch
-        {
-            MouseButton.Left => MouseAction.LeftDown,
-            MouseButton.Right => MouseAction.RightDown,
-            MouseButton.Middle => MouseAction.MiddleDown,
-            _ => null,
-        };
-        if (action is null) return;
+        if (!RemotePoint(e, out var x, out var y) || ButtonAction(e.ChangedButton, down: true) is not { } action) return;
         // Tuş pencere dışında bırakılsa da bırakma gelsin.
         RemoteImage.CaptureMouse();
-        SendMouse(action.Value, x, y);
+        SendMouse(action, x, y);
         e.Handled = true;
     }
 
     private void RemoteImage_MouseUp(object sender, MouseButtonEventArgs e)
     {
-        if (!RemotePoint(e, out var x, out var y)) return;
-        MouseAction? action = e.ChangedButton switch
-        {
-            MouseButton.Left => MouseAction.LeftUp,
-            MouseButton.Right => MouseAction.RightUp,
-            MouseButton.Middle => MouseAction.MiddleUp,
-            _ => null,
-        };
-        if (action is null) return;
-        SendMouse(action.Value, x, y);
+        if (!RemotePoint(e, out var x, out var y) || ButtonAction(e.ChangedButton, down: false) is not { } action) return;
+        SendMouse(action, x, y);
         if (e.LeftButton == MouseButtonState.Released && e.RightButton == MouseButtonState.Released
             && e.MiddleButton == MouseButtonState.Released)
             RemoteImage.ReleaseMouseCapture();
@@ -626,17 +617,10 @@ public partial class RemoteWindow : Window
     /// <summary>Hosttan gelen pano dosyaları birlikte tamamlanınca panoya dosya listesi olarak konur.</summary>
     private void OnClipboardFile(TransferInfo info)
     {
-        // Hiçbiri beklenmezken gelen yeni bir aktarım yeni bir grup başlatır; önceki dosyalar listeden çıkar.
-        if (_clipboardPending.Count == 0 && !_clipboardPending.Contains(info.Id)) _clipboardFiles.Clear();
-        if (info.State is TransferState.Waiting or TransferState.Running)
-        {
-            _clipboardPending.Add(info.Id);
-            return;
-        }
-        _clipboardPending.Remove(info.Id);
-        if (info.State != TransferState.Completed || !_settings.AllowClipboard) return;
-        _clipboardFiles.Add(info.Message);
-        try { Clipboard.SetFileDropList(_clipboardFiles); }
+        if (!_clipboardFiles.Update(info, out var files) || !_settings.AllowClipboard) return;
+        var list = new StringCollection();
+        list.AddRange(files);
+        try { Clipboard.SetFileDropList(list); }
         catch (Exception ex) { AppLog.Write("Pano yazılamadı: " + ex.Message); }
     }
 
