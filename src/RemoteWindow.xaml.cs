@@ -58,13 +58,14 @@ public partial class RemoteWindow : Window
     // Yalnızca okuma döngüsünde: çözücü ve kare tamponu.
     private H264Decoder? _decoder;
     private byte[] _frame = [];
-    /// <summary>Önceki çözülen kare: yalnız ondan farklı kutucuklar yazılır.</summary>
-    private byte[] _previous = [];
+    /// <summary>Henüz yazılmamış değişen kutucuklar (sütun, satır); null = hepsi.</summary>
+    private List<(ushort X, ushort Y)>? _tiles = [];
     private int _width, _height;
     private bool _keyFrameRequested;
 
-    // Pano: son eşitlenen metin (iki yönde de) ve hosttan gelen pano dosyaları.
+    // Pano: son eşitlenen metin ya da dosya listesi (iki yönde de) ve hosttan gelen pano dosyaları.
     private string? _clipboardText;
+    private string[] _clipboardDrop = [];
     private readonly ClipboardFileGroup _clipboardFiles = new();
 
     /// <summary>Ana pencerenin Bağlan düğmesi: ID'ye bağlanır, oturumu bu pencerede açar.</summary>
@@ -170,8 +171,10 @@ public partial class RemoteWindow : Window
             ? _pretty + " bilgisayarındaki kullanıcının onayı bekleniyor..."
             : _pretty + " bilgisayarında şifre doğrulanıyor...";
         CodeText.Text = code;
+        CodeText.Visibility = Visibility.Visible;
+        // Kodu karşı taraf yalnız onay penceresinde görür; şifreyle bağlanırken ipucu gösterilmez.
         CodeHint.Text = "Bu doğrulama kodu karşı bilgisayarın ekranında görünen kodla aynı olmalıdır. Farklıysa bağlantıyı kesin.";
-        CodeText.Visibility = CodeHint.Visibility = Visibility.Visible;
+        CodeHint.Visibility = approval ? Visibility.Visible : Visibility.Collapsed;
     }
 
     /// <summary>Oturumu bir kez bitirir: kanal kapanır, geçmiş kaydı tamamlanır, sohbet penceresine haber verilir.</summary>
@@ -267,20 +270,28 @@ public partial class RemoteWindow : Window
                     try { _decoder = new H264Decoder(); }
                     catch (Exception ex) { AppLog.Write("H.264 çözücü açılamadı: " + ex.Message); }
                 }
-                (_width, _height, _frame, _previous, _keyFrameRequested) = (w, h, new byte[w * h * 4], [], false);
+                (_width, _height, _frame, _tiles, _keyFrameRequested) = (w, h, new byte[w * h * 4], null, false);
                 Dispatcher.Invoke(() => ResetPicture(w, h, monitor));
                 break;
             }
             case PacketType.VideoFrame:
             {
                 var key = r.ReadBoolean();
+                var count = r.ReadInt32();
+                var tiles = count < 0 ? null : new List<(ushort X, ushort Y)>(count);
+                for (var i = 0; i < count; i++) tiles!.Add((r.ReadUInt16(), r.ReadUInt16()));
                 var data = r.ReadBytes();
                 if (key) _keyFrameRequested = false;
                 if (_decoder is null) return;
+                // Çıkış vermeyen karenin kutucukları bir sonraki çözülen kareden yazılır.
+                _tiles = _tiles is null || tiles is null ? null : [.. _tiles, .. tiles];
                 try
                 {
                     if (_decoder.Decode(data, _width, _height, _frame))
-                        PaintDecoded();
+                    {
+                        PaintDecoded(_tiles);
+                        _tiles = [];
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -347,7 +358,7 @@ public partial class RemoteWindow : Window
                 Dispatcher.InvokeAsync(() =>
                 {
                     if (!_settings.AllowClipboard) return;
-                    _clipboardText = text;
+                    (_clipboardText, _clipboardDrop) = (text, []);
                     try { Clipboard.SetText(text); }
                     catch (Exception ex) { AppLog.Write("Pano yazılamadı: " + ex.Message); }
                 });
@@ -374,32 +385,27 @@ public partial class RemoteWindow : Window
     }
 
     /// <summary>
-    /// Çözülen karenin yalnız önceki kareden farklı 64×64 kutucuklarını yazar; durağan yerlere
-    /// gelmiş kayıpsız PNG kutucukları (RefineTile) böylece korunur. Okuma döngüsünde çalışır.
+    /// Çözülen kareden yalnız hostun değişti dediği 64×64 kutucukları yazar (null = hepsi);
+    /// durağan yerlere gelmiş kayıpsız PNG kutucukları (RefineTile) böylece korunur. Okuma döngüsünde çalışır.
     /// </summary>
-    private void PaintDecoded()
+    private void PaintDecoded(List<(ushort X, ushort Y)>? changed)
     {
         const int size = RefineTracker.TileSize;
         var stride = _width * 4;
-        var first = _previous.Length != _frame.Length;
-        if (first) _previous = new byte[_frame.Length];
+        var set = changed?.ToHashSet();
         var tiles = new List<(int X, int Y, int W, int H, byte[] Pixels)>();
         for (var ty = 0; ty < _height; ty += size)
         {
             for (var tx = 0; tx < _width; tx += size)
             {
+                if (set is not null && !set.Contains(((ushort)(tx / size), (ushort)(ty / size)))) continue;
                 int w = Math.Min(size, _width - tx), h = Math.Min(size, _height - ty);
-                var changed = first;
-                for (var y = ty; !changed && y < ty + h; y++)
-                    changed = !_frame.AsSpan(y * stride + tx * 4, w * 4).SequenceEqual(_previous.AsSpan(y * stride + tx * 4, w * 4));
-                if (!changed) continue;
                 var pixels = new byte[w * h * 4];
                 for (var y = 0; y < h; y++)
                     Buffer.BlockCopy(_frame, (ty + y) * stride + tx * 4, pixels, y * w * 4, w * 4);
                 tiles.Add((tx, ty, w, h, pixels));
             }
         }
-        Buffer.BlockCopy(_frame, 0, _previous, 0, _frame.Length);
         if (tiles.Count > 0)
             Dispatcher.Invoke(() => { foreach (var t in tiles) Paint(t.X, t.Y, t.W, t.H, t.Pixels); });
     }
@@ -591,7 +597,9 @@ public partial class RemoteWindow : Window
         if (_ended) return;
         var chat = Chat();
         chat.UpdateTransfer(info);
-        if (!info.Outgoing || info.State == TransferState.Failed)
+        // Gelen aktarımın ilk bildirimi (kabul, henüz bayt yok) ve hata kartı öne getirir; sonraki
+        // ilerleme yalnız satırı yeniler, klavye uzak resimde kalır.
+        if (!info.Outgoing && info.State == TransferState.Running && info.Done == 0 || info.State == TransferState.Failed)
             chat.ShowAndActivate();
     }
 
@@ -599,16 +607,33 @@ public partial class RemoteWindow : Window
 
     private void OnClipboardChanged() => Dispatcher.InvokeAsync(() => { if (IsActive) SendClipboard(); });
 
-    /// <summary>Panodaki metin son eşitlenenden farklıysa karşıya gönderir (hosttan az önce gelen metin geri gitmez).</summary>
+    /// <summary>
+    /// Panodaki dosyaları ya da metni, son eşitlenenden farklıysa karşıya gönderir (hosttan az önce
+    /// gelen metin ya da dosyalar geri gitmez). Dosyalar host'taki gibi pano aktarımı olarak gider.
+    /// </summary>
     private void SendClipboard()
     {
         if (_channel is null || _ended || !_settings.AllowClipboard) return;
         try
         {
+            if (Clipboard.ContainsFileDropList())
+            {
+                var drop = Clipboard.GetFileDropList().Cast<string>().Where(File.Exists).ToArray();
+                if (drop.Length == 0 || drop.SequenceEqual(_clipboardDrop)) return;
+                (_clipboardDrop, _clipboardText) = (drop, null);
+                if (!_settings.AllowFileTransfer) return;
+                foreach (var path in drop)
+                    _ = Task.Run(async () =>
+                    {
+                        try { await _files!.SendFileAsync(path, clipboard: true); }
+                        catch (Exception ex) { AppLog.Write("Pano dosyası gönderilemedi: " + ex.Message); }
+                    });
+                return;
+            }
             if (!Clipboard.ContainsText()) return;
             var text = Clipboard.GetText();
             if (text == _clipboardText) return;
-            _clipboardText = text;
+            (_clipboardText, _clipboardDrop) = (text, []);
             Send(PacketType.ClipboardText, PacketPayload.Build(w => w.Write(text)));
         }
         catch (Exception ex) { AppLog.Write("Pano okunamadı: " + ex.Message); }
@@ -618,6 +643,7 @@ public partial class RemoteWindow : Window
     private void OnClipboardFile(TransferInfo info)
     {
         if (!_clipboardFiles.Update(info, out var files) || !_settings.AllowClipboard) return;
+        (_clipboardDrop, _clipboardText) = (files, null);
         var list = new StringCollection();
         list.AddRange(files);
         try { Clipboard.SetFileDropList(list); }

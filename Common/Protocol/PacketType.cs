@@ -75,7 +75,7 @@ public enum PacketType : byte
     SelectMonitor,
     /// <summary>Host → izleyici: int genişlik, int yükseklik, bool H.264, int ekran sırası; resim sıfırdan başlar.</summary>
     VideoFormat,
-    /// <summary>Host → izleyici: bool anahtar kare, bytes H.264 Annex B.</summary>
+    /// <summary>Host → izleyici: bool anahtar kare, int değişen 64×64 kutucuk sayısı (-1: hepsi), her biri ushort sütun, ushort satır; bytes H.264 Annex B. İzleyici çözülen resimden yalnız bu kutucukları yazar.</summary>
     VideoFrame,
     /// <summary>Host → izleyici: int x, int y, int genişlik, int yükseklik, bytes JPEG.</summary>
     JpegTile,
