@@ -6,7 +6,7 @@ using Xunit;
 
 namespace RemoteDesk.Tests;
 
-/// <summary>Gelen bağlantının ve görüntünün dayandığı kurallar: şifre, deneme sınırı, renk dönüşümü.</summary>
+/// <summary>Gelen bağlantının ve görüntünün dayandığı kurallar: şifre, ajanın ayar yenilemesi, deneme sınırı, renk dönüşümü.</summary>
 public class HostRulesTests
 {
     [Fact]
@@ -21,6 +21,30 @@ public class HostRulesTests
         settings.SetPassword("");
         Assert.False(settings.HasPassword);
         Assert.False(settings.VerifyPassword(""));
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public void AgentSettings_SeeAnotherInstancesSave_AndReloadBringsPasswordAndSwitches()
+    {
+        var dir = Directory.CreateTempSubdirectory("rd-settings-").FullName;
+        var agent = AppSettings.LoadFromFolder(dir, "test");
+        agent.Save();
+        var seen = agent.LastWriteUtc;
+        Thread.Sleep(50); // dosya zamanı saat adımıyla ilerler
+
+        // --machine-settings penceresi gibi ayrı bir örnek kaydeder.
+        var editor = AppSettings.LoadFromFolder(dir, "test");
+        editor.AllowClipboard = false;
+        editor.AllowFileTransfer = false;
+        editor.SetPassword("yeni şifre");
+
+        Assert.NotEqual(seen, agent.LastWriteUtc);
+        Assert.False(agent.HasPassword);
+        agent.Reload();
+        Assert.True(agent.VerifyPassword("yeni şifre"));
+        Assert.False(agent.AllowClipboard);
+        Assert.False(agent.AllowFileTransfer);
         Directory.Delete(dir, true);
     }
 

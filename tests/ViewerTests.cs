@@ -50,6 +50,52 @@ public sealed class ViewerTests : RelayTestBase
     }
 
     [Fact]
+    public async Task SwitchToDirectLink_DeliversEveryPacketOnceInOrder_AndLaterOnesOverTheNewLink()
+    {
+        var joined = new TaskCompletionSource<SessionChannel>();
+        var (host, _, _) = await HostAsync(async (channel, _) =>
+        {
+            await channel.Packets.SendAsync(PacketType.Authenticated, PacketPayload.Build(w => { w.Write(true); w.Write(""); }));
+            joined.SetResult(channel);
+        });
+        var (viewer, settings, key) = await OnlineAsync("viewer");
+        using var v = await ViewerConnector.ConnectAsync(viewer, settings, key, host.Id, "şifre", _ => { });
+        var h = await joined.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        // Doğrudan bağlantının yerine loopback TCP üzerinde aynı oturumun ikinci el sıkışması (QUIC burada yok).
+        var (a, b) = await CommonTests.PairAsync();
+        var hostLink = SessionHandshake.RunAsync(a, h.SessionId, SessionRole.Host, h.Identity, h.PeerKey, default);
+        var viewerLink = SessionHandshake.RunAsync(b, v.SessionId, SessionRole.Viewer, v.Identity, v.PeerKey, default);
+        var (hd, vd) = (await hostLink, await viewerLink);
+
+        List<int> toHost = [], toViewer = [];
+        var reading = Task.WhenAll(Read(h, toHost, 300), Read(v, toViewer, 300));
+        await Task.WhenAll(Send(h, 0, 100), Send(v, 0, 100));
+        // Geçiş, iki yönde paketler akarken olur.
+        await Task.WhenAll(Send(h, 100, 200), Send(v, 100, 200), h.SwitchToDirectAsync(hd, hd), v.SwitchToDirectAsync(vd, vd));
+        await Until(() => toHost.Count == 200 && toViewer.Count == 200);
+        // Röle kesilir: sonraki paketler yalnız yeni bağlantıdan gelebilir.
+        _server.Dispose();
+        await Task.WhenAll(Send(h, 200, 300), Send(v, 200, 300));
+        await reading.WaitAsync(TimeSpan.FromSeconds(20));
+
+        Assert.Equal(Enumerable.Range(0, 300), toHost);
+        Assert.Equal(Enumerable.Range(0, 300), toViewer);
+    }
+
+    private static async Task Send(SessionChannel channel, int from, int to)
+    {
+        for (var i = from; i < to; i++)
+            await channel.Packets.SendAsync(PacketType.Chat, PacketPayload.Build(w => w.Write(i.ToString())));
+    }
+
+    private static async Task Read(SessionChannel channel, List<int> received, int count)
+    {
+        while (received.Count < count)
+            received.Add(int.Parse((await channel.Packets.ReceiveAsync()).Reader().ReadString()));
+    }
+
+    [Fact]
     public async Task RefusalsAndAHostThatHangsUpComeBackAsViewerConnectException()
     {
         var (host, _, _) = await HostAsync((channel, _) => { channel.Dispose(); return Task.CompletedTask; });

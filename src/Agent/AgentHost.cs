@@ -45,7 +45,6 @@ public sealed class AgentHost
             ? $"Bu bilgisayarın lisansı aynı anda en fazla {LicenseState.Current.Sessions} oturuma izin veriyor; sınıra ulaşıldı."
             : null!;
 
-        _server.StatusChanged += () => AppLog.Write("Sunucu: " + _server.StatusText);
         _reloadTimer.Tick += (_, _) => ReloadIfChanged();
     }
 

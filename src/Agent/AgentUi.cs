@@ -41,6 +41,6 @@ internal sealed class AgentUi(HostChats chats, bool system) : IHostUi
     private static bool UserCanAnswer()
     {
         using var process = Process.GetCurrentProcess();
-        return Environment.UserInteractive && process.SessionId != 0 && ConsoleUser.InputDesktopIsOpen();
+        return Environment.UserInteractive && process.SessionId != 0 && InputDesktop.IsOpen();
     }
 }

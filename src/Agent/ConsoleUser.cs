@@ -13,7 +13,6 @@ namespace RemoteDesk.App.Agent;
 internal static class ConsoleUser
 {
     private const uint NoSession = 0xFFFFFFFF;
-    private const uint DesktopReadObjects = 0x0001;
 
     /// <summary>Konsolda oturum açmış bir kullanıcı var mı (kilitli ekran da sayılır).</summary>
     public static bool LoggedOn
@@ -48,15 +47,6 @@ internal static class ConsoleUser
         return Path.Combine(buffer.ToString(), "Downloads", "UcDesk");
     }
 
-    /// <summary>Giriş masaüstü bu sürece açılabiliyor mu (kilit ekranı ve UAC masaüstü açılmaz).</summary>
-    public static bool InputDesktopIsOpen()
-    {
-        var desktop = OpenInputDesktop(0, false, DesktopReadObjects);
-        if (desktop == IntPtr.Zero) return false;
-        CloseDesktop(desktop);
-        return true;
-    }
-
     /// <summary>Konsol oturumunun kullanıcı belirteci; WTSQueryUserToken yalnız SYSTEM için çalışır.</summary>
     private static SafeAccessTokenHandle? Token()
     {
@@ -75,11 +65,4 @@ internal static class ConsoleUser
     [DllImport("userenv.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool GetUserProfileDirectory(SafeAccessTokenHandle token, StringBuilder? profileDir, ref uint size);
-
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern IntPtr OpenInputDesktop(uint flags, [MarshalAs(UnmanagedType.Bool)] bool inherit, uint desiredAccess);
-
-    [DllImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool CloseDesktop(IntPtr desktop);
 }
