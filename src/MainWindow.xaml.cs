@@ -37,14 +37,9 @@ public sealed partial class MainWindow : Window, IHostUi
         _identity = settings.LoadOrCreateIdentity();
         _server = new ServerConnection(settings, _identity);
         _chats = new HostChats(() => settings.EffectiveDownloadFolder, localFileAccess: true);
-        _engine = new HostEngine(settings, _identity, _server, this, new HostOptions
-        {
-            DownloadFolder = () => settings.EffectiveDownloadFolder,
-            FilesAvailable = () => settings.AllowFileTransfer,
-        });
-        _engine.Refuse = () => _engine.Sessions.Count >= LicenseState.Current.Sessions
-            ? $"Bu bilgisayarın lisansı aynı anda en fazla {LicenseState.Current.Sessions} oturuma izin veriyor; sınıra ulaşıldı."
-            : null!;
+        // Seçeneksiz HostSession indirme klasörünü ve dosya izniyle bu ayarları kullanır.
+        _engine = new HostEngine(settings, _identity, _server, this);
+        _engine.Refuse = () => LicenseState.RefuseSession(_engine.Sessions.Count)!;
 
         AllowClipboardBox.IsChecked = settings.AllowClipboard;
         AllowFileTransferBox.IsChecked = settings.AllowFileTransfer;

@@ -574,17 +574,16 @@ public partial class RemoteWindow : Window
         if (_chat != null) return _chat;
         var chat = new ChatWindow("Sohbet – " + _pretty, _pretty, () => _settings.EffectiveDownloadFolder);
         chat.MessageSubmitted += text => Send(PacketType.Chat, PacketPayload.Build(w => w.Write(text)));
-        chat.FilesSubmitted += paths =>
-        {
-            foreach (var path in paths)
-                _ = Task.Run(async () =>
-                {
-                    try { await _files!.SendFileAsync(path); }
-                    catch (Exception ex) { AppLog.Write("Dosya gönderilemedi: " + ex.Message); }
-                });
-        };
+        chat.FilesSubmitted += paths => SendFiles(paths);
         chat.TransferCancelled += id => _files?.Cancel(id);
         return _chat = chat;
+    }
+
+    /// <summary>Dosyaları arka planda gönderir (sonucu FileTransfers.Changed bildirir); pano dosyaları karşıda panoya konur.</summary>
+    private void SendFiles(string[] paths, bool clipboard = false)
+    {
+        foreach (var path in paths)
+            _ = Task.Run(() => _files!.SendFileAsync(path, clipboard));
     }
 
     private void OnTransfer(TransferInfo info)
@@ -621,13 +620,7 @@ public partial class RemoteWindow : Window
                 var drop = Clipboard.GetFileDropList().Cast<string>().Where(File.Exists).ToArray();
                 if (drop.Length == 0 || drop.SequenceEqual(_clipboardDrop)) return;
                 (_clipboardDrop, _clipboardText) = (drop, null);
-                if (!_settings.AllowFileTransfer) return;
-                foreach (var path in drop)
-                    _ = Task.Run(async () =>
-                    {
-                        try { await _files!.SendFileAsync(path, clipboard: true); }
-                        catch (Exception ex) { AppLog.Write("Pano dosyası gönderilemedi: " + ex.Message); }
-                    });
+                if (_settings.AllowFileTransfer) SendFiles(drop, clipboard: true);
                 return;
             }
             if (!Clipboard.ContainsText()) return;

@@ -21,8 +21,8 @@ public static class PacketPayload
         => channel.SendAsync(type, Empty, ct);
 
     /// <summary>
-    /// Sıradaki paketi süre sınırıyla bekler; başka türde gelirse InvalidDataException,
-    /// süre dolarsa TimeoutException fırlatır.
+    /// Sıradaki paketi süre sınırıyla bekler; başka türde gelirse InvalidDataException (sunucunun
+    /// ServerError'ında onun metniyle), süre dolarsa TimeoutException fırlatır.
     /// </summary>
     public static async Task<Packet> ReadRequiredAsync(IPacketChannel channel, PacketType type, TimeSpan timeout, CancellationToken ct = default)
     {
@@ -34,6 +34,8 @@ public static class PacketPayload
         {
             throw new TimeoutException($"{type} paketi zamanında gelmedi.");
         }
+        if (packet.Type == PacketType.ServerError)
+            throw new InvalidDataException(packet.Reader().ReadString());
         if (packet.Type != type)
             throw new InvalidDataException($"{type} beklenirken {packet.Type} geldi.");
         return packet;

@@ -41,9 +41,7 @@ public sealed class AgentHost
             // SYSTEM olarak çalışırken dosyalar yalnız konsolda oturum açmış bir kullanıcı varken alınır.
             FilesAvailable = () => _settings.AllowFileTransfer && (!system || ConsoleUser.LoggedOn),
         });
-        _engine.Refuse = () => _engine.Sessions.Count >= LicenseState.Current.Sessions
-            ? $"Bu bilgisayarın lisansı aynı anda en fazla {LicenseState.Current.Sessions} oturuma izin veriyor; sınıra ulaşıldı."
-            : null!;
+        _engine.Refuse = () => LicenseState.RefuseSession(_engine.Sessions.Count)!;
 
         _reloadTimer.Tick += (_, _) => ReloadIfChanged();
     }

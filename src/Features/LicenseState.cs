@@ -38,6 +38,11 @@ public sealed class LicenseState
     /// <summary>Her güncellemeden sonra (UI iş parçacığında olmayabilir).</summary>
     public static event Action? Changed;
 
+    /// <summary>Bu bilgisayardaki gelen oturumlar lisansın eşzamanlı oturum sınırına ulaştıysa ret gerekçesi (HostEngine.Refuse); yoksa null.</summary>
+    public static string? RefuseSession(int running) => running >= Current.Sessions
+        ? $"Bu bilgisayarın lisansı aynı anda en fazla {Current.Sessions} oturuma izin veriyor; sınıra ulaşıldı."
+        : null;
+
     /// <summary>Sunucunun LicenseInfo cevabı (ServerConnection çağırır).</summary>
     public static void Update(LicenseState state)
     {

@@ -224,22 +224,22 @@ internal sealed class CursorTracker
     }
 
     [DllImport("user32.dll")]
-    private static extern bool GetCursorInfo(ref CURSORINFO pci);
+    internal static extern bool GetCursorInfo(ref CURSORINFO pci);
 
     [DllImport("user32.dll")]
-    private static extern bool GetIconInfo(IntPtr hIcon, out ICONINFO piconinfo);
+    internal static extern bool GetIconInfo(IntPtr hIcon, out ICONINFO piconinfo);
 
     [DllImport("user32.dll")]
-    private static extern bool DrawIconEx(IntPtr hdc, int x, int y, IntPtr hIcon, int cx, int cy, int step, IntPtr brush, int flags);
+    internal static extern bool DrawIconEx(IntPtr hdc, int x, int y, IntPtr hIcon, int cx, int cy, int step, IntPtr brush, int flags);
 
     [DllImport("gdi32.dll")]
-    private static extern bool DeleteObject(IntPtr hObject);
+    internal static extern bool DeleteObject(IntPtr hObject);
 
-    private const int CURSOR_SHOWING = 0x0001;
-    private const int DI_NORMAL = 0x0003;
+    internal const int CURSOR_SHOWING = 0x0001;
+    internal const int DI_NORMAL = 0x0003;
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct CURSORINFO
+    internal struct CURSORINFO
     {
         public int cbSize;
         public int flags;
@@ -248,7 +248,7 @@ internal sealed class CursorTracker
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct ICONINFO
+    internal struct ICONINFO
     {
         /// <summary>
         /// Default bool marshaling is the 4-byte Win32 BOOL, which keeps the field offsets right.
@@ -261,7 +261,7 @@ internal sealed class CursorTracker
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct POINT
+    internal struct POINT
     {
         public int X, Y;
     }

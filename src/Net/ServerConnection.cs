@@ -66,10 +66,10 @@ public sealed class ServerConnection : IDisposable
             {
                 using var stream = await OpenAsync(_settings, ct);
                 await stream.SendAsync(PacketType.Register, PacketPayload.Build(w => w.WriteBytes(_identity.ExportSubjectPublicKeyInfo())), ct);
-                var challenge = (await ReadAsync(stream, PacketType.RegisterChallenge, ct)).Reader().ReadBytes();
+                var challenge = (await PacketPayload.ReadRequiredAsync(stream, PacketType.RegisterChallenge, StepTimeout, ct)).Reader().ReadBytes();
                 var proof = _identity.SignData((byte[])[.. RegisterLabel, .. challenge], HashAlgorithmName.SHA256);
                 await stream.SendAsync(PacketType.RegisterProof, PacketPayload.Build(w => w.WriteBytes(proof)), ct);
-                _id = (await ReadAsync(stream, PacketType.Registered, ct)).Reader().ReadString();
+                _id = (await PacketPayload.ReadRequiredAsync(stream, PacketType.Registered, StepTimeout, ct)).Reader().ReadString();
 
                 _stream = stream;
                 SetStatus("Bağlı");
@@ -112,19 +112,6 @@ public sealed class ServerConnection : IDisposable
     {
         _status = text;
         StatusChanged?.Invoke();
-    }
-
-    /// <summary>Beklenen paketi okur; sunucu hata gönderdiyse onun metniyle hata verir.</summary>
-    private static async Task<Packet> ReadAsync(PacketStream stream, PacketType type, CancellationToken ct)
-    {
-        using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        cts.CancelAfter(StepTimeout);
-        var packet = await stream.ReceiveAsync(cts.Token);
-        if (packet.Type == PacketType.ServerError)
-            throw new InvalidDataException(packet.Reader().ReadString());
-        if (packet.Type != type)
-            throw new InvalidDataException($"{type} beklenirken {packet.Type} geldi.");
-        return packet;
     }
 
     private void Dispatch(Packet packet)
