@@ -69,15 +69,17 @@ public sealed class ViewerTests : RelayTestBase
         var (hd, vd) = (await hostLink, await viewerLink);
 
         List<int> toHost = [], toViewer = [];
-        var reading = Task.WhenAll(Read(h, toHost, 300), Read(v, toViewer, 300));
+        var reading = Task.WhenAll(Read(h, toHost, 250), Read(v, toViewer, 250));
         await Task.WhenAll(Send(h, 0, 100), Send(v, 0, 100));
         // Geçiş, iki yönde paketler akarken olur.
         await Task.WhenAll(Send(h, 100, 200), Send(v, 100, 200), h.SwitchToDirectAsync(hd, hd), v.SwitchToDirectAsync(vd, vd));
-        await Until(() => toHost.Count == 200 && toViewer.Count == 200);
+        // Bunlar yeni bağlantıdan gider; okuyucu onlara ancak rölede P2PSwitch'i aldıktan sonra varır.
+        await Task.WhenAll(Send(h, 200, 250), Send(v, 200, 250));
+        await reading.WaitAsync(TimeSpan.FromSeconds(20));
         // Röle kesilir: sonraki paketler yalnız yeni bağlantıdan gelebilir.
         _server.Dispose();
-        await Task.WhenAll(Send(h, 200, 300), Send(v, 200, 300));
-        await reading.WaitAsync(TimeSpan.FromSeconds(20));
+        await Task.WhenAll(Send(h, 250, 300), Send(v, 250, 300));
+        await Task.WhenAll(Read(h, toHost, 300), Read(v, toViewer, 300)).WaitAsync(TimeSpan.FromSeconds(20));
 
         Assert.Equal(Enumerable.Range(0, 300), toHost);
         Assert.Equal(Enumerable.Range(0, 300), toViewer);
