@@ -150,7 +150,8 @@ public partial class RemoteWindow : Window
         if (_ended) { _channel.Dispose(); return; }
 
         AppLog.Write($"Uzak oturum başladı: {_pretty} (kod {_channel.VerificationCode})");
-        _files = new FileTransfers(_channel.Packets, () => _settings.EffectiveDownloadFolder, () => _settings.AllowFileTransfer);
+        _files = new FileTransfers(_channel.Packets, () => _settings.EffectiveDownloadFolder, () => _settings.AllowFileTransfer,
+            () => _settings.AllowClipboard);
         _files.Changed += info => Dispatcher.InvokeAsync(() => OnTransfer(info));
         ClipboardMonitor.Changed += OnClipboardChanged;
 

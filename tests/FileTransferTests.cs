@@ -28,12 +28,12 @@ public class FileTransferTests : IDisposable
     }
 
     /// <summary>İki FileTransfers, her biri kendi okuma döngüsüyle.</summary>
-    private async Task<(Side Sender, Side Receiver)> ConnectAsync(bool receiverAvailable = true)
+    private async Task<(Side Sender, Side Receiver)> ConnectAsync(bool receiverAvailable = true, bool receiverClipboard = true)
     {
         var (a, b) = await CommonTests.PairAsync();
-        Side Make(PacketStream s, string folder, bool available)
+        Side Make(PacketStream s, string folder, bool available, bool clipboard = true)
         {
-            var side = new Side(new FileTransfers(s, () => folder, () => available), []);
+            var side = new Side(new FileTransfers(s, () => folder, () => available, () => clipboard), []);
             side.Files.Changed += info => { lock (side.Events) side.Events.Add(info); };
             _ = Task.Run(async () =>
             {
@@ -42,7 +42,7 @@ public class FileTransferTests : IDisposable
             });
             return side;
         }
-        return (Make(a, Path.Combine(_dir, "gonderen"), true), Make(b, Inbox, receiverAvailable));
+        return (Make(a, Path.Combine(_dir, "gonderen"), true), Make(b, Inbox, receiverAvailable, receiverClipboard));
     }
 
     private string MakeFile(string name, int size)
@@ -102,5 +102,20 @@ public class FileTransferTests : IDisposable
         Assert.Equal((TransferState.Failed, "Karşı tarafta dosya aktarımı kapalı."), (mine.State, mine.Message));
         Assert.Equal(TransferState.Failed, (await receiver.FinalAsync()).State);
         Assert.False(Directory.Exists(Inbox));
+    }
+
+    [Fact]
+    public async Task ClipboardOffer_RefusedUnsavedWhenReceiverClipboardIsOff_PlainFileStillCrosses()
+    {
+        var (sender, receiver) = await ConnectAsync(receiverClipboard: false);
+        var path = MakeFile("kopya.txt", 10);
+
+        await sender.Files.SendFileAsync(path, clipboard: true);
+        var mine = await sender.FinalAsync();
+        Assert.Equal((TransferState.Failed, "Karşı tarafta pano paylaşımı kapalı."), (mine.State, mine.Message));
+        Assert.False(Directory.Exists(Inbox));
+
+        await sender.Files.SendFileAsync(path);
+        Assert.Equal(TransferState.Completed, (await receiver.FinalAsync()).State);
     }
 }

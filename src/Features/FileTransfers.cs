@@ -23,13 +23,17 @@ public sealed class FileTransfers : IDisposable
     private readonly IPacketChannel _channel;
     private readonly Func<string> _downloadFolder;
     private readonly Func<bool> _available;
+    private readonly Func<bool>? _clipboardAllowed;
     private readonly ConcurrentDictionary<Guid, Transfer> _transfers = new();
 
-    public FileTransfers(IPacketChannel channel, Func<string> downloadFolder, Func<bool> available)
+    /// <param name="clipboardAllowed">Pano aktarımı teklifleri bu false iken kaydedilmeden reddedilir.</param>
+    public FileTransfers(IPacketChannel channel, Func<string> downloadFolder, Func<bool> available,
+        Func<bool>? clipboardAllowed = null)
     {
         _channel = channel;
         _downloadFolder = downloadFolder;
         _available = available;
+        _clipboardAllowed = clipboardAllowed;
     }
 
     public event Action<TransferInfo>? Changed;
@@ -157,6 +161,11 @@ public sealed class FileTransfers : IDisposable
         {
             Report(t, TransferState.Failed, "Dosya aktarımı bu bilgisayarda kapalı; gelen dosya reddedildi.");
             await SendCancelAsync(id, "Karşı tarafta dosya aktarımı kapalı.");
+            return;
+        }
+        if (clipboard && _clipboardAllowed?.Invoke() == false)
+        {
+            await SendCancelAsync(id, "Karşı tarafta pano paylaşımı kapalı.");
             return;
         }
         if (size < 0 || !_transfers.TryAdd(id, t))
