@@ -23,12 +23,12 @@ public sealed class FileTransfers : IDisposable
     private readonly IPacketChannel _channel;
     private readonly Func<string> _downloadFolder;
     private readonly Func<bool> _available;
-    private readonly Func<bool>? _clipboardAllowed;
+    private readonly Func<bool> _clipboardAllowed;
     private readonly ConcurrentDictionary<Guid, Transfer> _transfers = new();
 
     /// <param name="clipboardAllowed">Pano aktarımı teklifleri bu false iken kaydedilmeden reddedilir.</param>
     public FileTransfers(IPacketChannel channel, Func<string> downloadFolder, Func<bool> available,
-        Func<bool>? clipboardAllowed = null)
+        Func<bool> clipboardAllowed)
     {
         _channel = channel;
         _downloadFolder = downloadFolder;
@@ -163,7 +163,7 @@ public sealed class FileTransfers : IDisposable
             await SendCancelAsync(id, "Karşı tarafta dosya aktarımı kapalı.");
             return;
         }
-        if (clipboard && _clipboardAllowed?.Invoke() == false)
+        if (clipboard && !_clipboardAllowed())
         {
             await SendCancelAsync(id, "Karşı tarafta pano paylaşımı kapalı.");
             return;
