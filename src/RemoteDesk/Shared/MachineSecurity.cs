@@ -46,8 +46,9 @@ public static class MachineSecurity
         // no Users access.
         Secure(Path.GetDirectoryName(Path.GetFullPath(dir))!, true);
         Secure(dir, false);
-        // Files not owned by a trusted SID, and file links, are deleted. They could have been
-        // planted before the lock was applied.
+        // Files and subfolders not owned by a trusted SID, and links, are deleted. They could have
+        // been planted before the lock was applied, and a planted subfolder may keep its own
+        // protected rules.
         foreach (var file in new DirectoryInfo(dir).GetFiles())
         {
             if (!IsTrusted(file.GetAccessControl().GetOwner(typeof(SecurityIdentifier)))
@@ -55,6 +56,16 @@ public static class MachineSecurity
             {
                 Log?.Invoke("Güvenilmeyen dosya silindi: " + file.FullName);
                 file.Delete();
+            }
+        }
+        foreach (var sub in new DirectoryInfo(dir).GetDirectories())
+        {
+            bool reparse = sub.Attributes.HasFlag(FileAttributes.ReparsePoint);
+            if (reparse || !IsTrusted(sub.GetAccessControl().GetOwner(typeof(SecurityIdentifier))))
+            {
+                Log?.Invoke("Güvenilmeyen klasör silindi: " + sub.FullName);
+                // A folder link is removed only as a link; a real folder goes with its contents.
+                sub.Delete(!reparse);
             }
         }
     }
