@@ -148,9 +148,11 @@ internal static class MF
     /// </summary>
     public static bool TrySetCodecValue(IMFTransform transform, Guid api, object value, string name)
     {
+        object? com = null;
         try
         {
-            var codec = Marshal.GetObjectForIUnknown(transform.NativePointer) as ICodecAPI;
+            com = Marshal.GetObjectForIUnknown(transform.NativePointer);
+            var codec = com as ICodecAPI;
             if (codec == null)
             {
                 AppLog.Write($"ICodecAPI yok, {name} ayarlanamadı.");
@@ -174,6 +176,12 @@ internal static class MF
         {
             AppLog.Write($"Kodlayıcı {name} ayarlanamadı: {ex.Message}");
             return false;
+        }
+        finally
+        {
+            // The runtime wrapper holds a reference on the encoder; it is released here, not at a
+            // later garbage collection.
+            if (com != null) Marshal.ReleaseComObject(com);
         }
     }
 }

@@ -105,13 +105,14 @@ public sealed class RefineTracker : IDisposable
         var list = new List<RefineTileData>();
         int bytes = 0;
         int n = _dirty.Length;
+        int start = _cursor;
         // The byte limit is checked before each tile, so a batch can go over maxBytes by one
         // tile's PNG.
         for (int k = 0; k < n && _dirtyCount > 0 && bytes < maxBytes; k++)
         {
             // Starting at the cursor and wrapping around means later tiles are not starved when
             // batches are cut short.
-            int idx = (_cursor + k) % n;
+            int idx = (start + k) % n;
             if (!_dirty[idx]) continue;
             _dirty[idx] = false;
             _dirtyCount--;

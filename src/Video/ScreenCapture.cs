@@ -92,27 +92,37 @@ public sealed class DesktopDuplicationSource : IScreenSource
     /// </summary>
     public DesktopDuplicationSource(MonitorInfo monitor)
     {
-        // The position in the Monitors list is used as the output index on this device's adapter.
-        int outputIndex = monitor.Index;
+        // The output is found by the screen's device name on whichever adapter drives it, and the
+        // device is created on that adapter.
         Rectangle bounds = monitor.Bounds;
-        D3D11.D3D11CreateDevice(
-            null, DriverType.Hardware, DeviceCreationFlags.BgraSupport,
-            new[] { Vortice.Direct3D.FeatureLevel.Level_11_1, Vortice.Direct3D.FeatureLevel.Level_11_0 },
-            out _device, out _context).CheckError();
-
-        using var dxgiDevice = _device.QueryInterface<IDXGIDevice>();
-        using var adapter = dxgiDevice.GetAdapter();
+        using var factory = DXGI.CreateDXGIFactory1<IDXGIFactory1>();
+        IDXGIAdapter1? adapter = null;
         IDXGIOutput? output = null;
-        for (int i = 0; adapter.EnumOutputs((uint)i, out var candidate).Success; i++)
+        for (uint a = 0; output == null && factory.EnumAdapters1(a, out var candidateAdapter).Success; a++)
         {
-            // Only the matching output is kept. Every other enumerated output is disposed right
-            // away.
-            if (i == outputIndex) output = candidate; else candidate.Dispose();
+            for (int i = 0; candidateAdapter.EnumOutputs((uint)i, out var candidate).Success; i++)
+            {
+                // Only the matching output is kept. Every other enumerated output is disposed right
+                // away.
+                if (output == null && candidate.Description.DeviceName == monitor.DeviceName) output = candidate; else candidate.Dispose();
+            }
+            if (output != null) adapter = candidateAdapter; else candidateAdapter.Dispose();
         }
         if (output == null) throw new InvalidOperationException("Bu bağlantı noktasında aktif çıkış bulunamadı.");
+        using (adapter)
+            D3D11.D3D11CreateDevice(
+                adapter, DriverType.Unknown, DeviceCreationFlags.BgraSupport,
+                new[] { Vortice.Direct3D.FeatureLevel.Level_11_1, Vortice.Direct3D.FeatureLevel.Level_11_0 },
+                out _device, out _context).CheckError();
+
         using (output)
         using (var output1 = output.QueryInterface<IDXGIOutput1>())
-            _duplication = output1.DuplicateOutput(_device);
+        {
+            // The device and context are released when duplication cannot start, since the
+            // caller then falls back to GDI.
+            try { _duplication = output1.DuplicateOutput(_device); }
+            catch { _context.Dispose(); _device.Dispose(); throw; }
+        }
 
         // Size is rounded down to even. For example, 1365×767 becomes 1364×766.
         Width = bounds.Width & ~1;
