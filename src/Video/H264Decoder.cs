@@ -23,8 +23,7 @@ public sealed class H264Decoder : IDisposable
     {
         // Media Foundation must be started before any transform is created.
         MF.EnsureStarted();
-        // 65: senkron dönüştürücü + sıralanmış/süzülmüş liste.
-        _transform = MF.CreateTransform(MF.CategoryVideoDecoder, MF.FormatH264, null, 65u)
+        _transform = MF.CreateTransform(MF.CategoryVideoDecoder, MF.FormatH264, null, MF.EnumSyncMft | MF.EnumSortAndFilter)
             ?? throw new NotSupportedException("H.264 çözücü bulunamadı.");
 
         try
@@ -99,8 +98,7 @@ public sealed class H264Decoder : IDisposable
         }
 
         var info = _transform.GetOutputStreamInfo(0);
-        // PROVIDES_SAMPLES | CAN_PROVIDE_SAMPLES
-        _providesSamples = (info.Flags & 0x300) != 0;
+        _providesSamples = (info.Flags & (MF.OutputStreamProvidesSamples | MF.OutputStreamCanProvideSamples)) != 0;
         // At least one byte so the buffer allocation never gets a zero size.
         _outputBufferSize = Math.Max(info.Size, 1);
     }
@@ -148,11 +146,11 @@ public sealed class H264Decoder : IDisposable
 
             try
             {
-                if (hr.Code == unchecked((int)0xC00D6D72)) // MF_E_TRANSFORM_NEED_MORE_INPUT
+                if (hr.Code == MF.E_TransformNeedMoreInput)
                 {
                     break;
                 }
-                if (hr.Code == unchecked((int)0xC00D6D61)) // MF_E_TRANSFORM_STREAM_CHANGE
+                if (hr.Code == MF.E_TransformStreamChange)
                 {
                     // On a format change, reconfigure and retry with the new stride and size.
                     ConfigureOutput();
@@ -175,8 +173,7 @@ public sealed class H264Decoder : IDisposable
                         // false.
                         if (bufHeight >= height && stride >= width)
                         {
-                            var nv12 = data;
-                            ColorConverter.Nv12ToBgra(nv12, stride, bufHeight, width, height, bgra);
+                            ColorConverter.Nv12ToBgra(data, stride, bufHeight, width, height, bgra);
                             produced = true;
                         }
                     }

@@ -19,16 +19,9 @@ internal sealed class MfH264Encoder : IDisposable
     private const int FrameRate = 60;
     private const int METransformNeedInput = 601;
     private const int METransformHaveOutput = 602;
-    private const uint MftEnumSyncMft = 0x1;
-    private const uint MftEnumHardware = 0x4;
-    private const uint MftEnumSortAndFilter = 0x40;
     private const uint RateControlQuality = 3;
     private const uint InterlaceProgressive = 2;
     private const uint H264ProfileMain = 77;
-    private const int OutputProvidesSamples = 0x100;
-    private const int OutputCanProvideSamples = 0x200;
-    private const int MfETransformNeedMoreInput = unchecked((int)0xC00D6D72);
-    private const int MfETransformStreamChange = unchecked((int)0xC00D6D61);
     /// <summary>
     /// Each wait for one encoder event is bounded by this. If it runs out, a TimeoutException is
     /// thrown out of Encode instead of blocking the capture loop.
@@ -85,7 +78,7 @@ internal sealed class MfH264Encoder : IDisposable
 
         IMFActivateCollection? activates = MediaFactory.MFTEnumEx(
             MF.CategoryVideoEncoder,
-            MftEnumHardware | MftEnumSortAndFilter,
+            MF.EnumHardware | MF.EnumSortAndFilter,
             input,
             output);
 
@@ -168,7 +161,7 @@ internal sealed class MfH264Encoder : IDisposable
                 MF.CategoryVideoEncoder,
                 MF.FormatNV12,
                 MF.FormatH264,
-                MftEnumSyncMft | MftEnumSortAndFilter)
+                MF.EnumSyncMft | MF.EnumSortAndFilter)
                 ?? throw new NotSupportedException("H.264 kodlayıcı bulunamadı (Windows N sürümünde Media Feature Pack gerekir).");
             Name = "yazılım";
         }
@@ -295,7 +288,7 @@ internal sealed class MfH264Encoder : IDisposable
         }
 
         OutputStreamInfo info = _transform.GetOutputStreamInfo(0);
-        _providesSamples = (info.Flags & (OutputProvidesSamples | OutputCanProvideSamples)) != 0;
+        _providesSamples = (info.Flags & (MF.OutputStreamProvidesSamples | MF.OutputStreamCanProvideSamples)) != 0;
         // The buffer is at least one raw NV12 frame, even if the encoder reports a smaller or zero
         // size.
         _outputBufferSize = Math.Max(info.Size, _width * _height * 3 / 2);
@@ -470,14 +463,14 @@ internal sealed class MfH264Encoder : IDisposable
         try
         {
             // The normal end of a drain. It produces no frame and allocates no output data.
-            if (result.Code == MfETransformNeedMoreInput)
+            if (result.Code == MF.E_TransformNeedMoreInput)
             {
                 return false;
             }
 
             // The sample is not released, and renegotiation runs in the finally block after the
             // output buffers are freed. Returning true lets DrainSync try again with the new type.
-            if (result.Code == MfETransformStreamChange)
+            if (result.Code == MF.E_TransformStreamChange)
             {
                 negotiated = true;
                 return true;
