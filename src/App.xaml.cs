@@ -84,9 +84,9 @@ public partial class App : Application
                 return;
             }
             ShutdownMode = ShutdownMode.OnMainWindowClose;
-            var window1 = new MachineSettingsWindow();
-            MainWindow = window1;
-            window1.Show();
+            var settingsWindow = new MachineSettingsWindow();
+            MainWindow = settingsWindow;
+            settingsWindow.Show();
             return;
         }
 

@@ -53,13 +53,13 @@ public sealed class RefineTracker : IDisposable
         List<(ushort, ushort)>? changed = null;
         // On the first frame, or after MarkAll, every tile is marked without comparing, and the
         // method returns null instead of a list.
-        bool logThisFrame = _forceAll || !_hasPrevious;
-        if (!logThisFrame) changed = new();
+        bool markAllTiles = _forceAll || !_hasPrevious;
+        if (!markAllTiles) changed = new();
         for (int ty = 0; ty < _tilesY; ty++)
         {
             for (int tx = 0; tx < _tilesX; tx++)
             {
-                if (!logThisFrame && !TileDiffers(frame, tx, ty)) continue;
+                if (!markAllTiles && !TileDiffers(frame, tx, ty)) continue;
                 changed?.Add(((ushort)tx, (ushort)ty));
                 int idx = ty * _tilesX + tx;
                 // _dirtyCount counts distinct tiles. A tile that changes again before it is sent
