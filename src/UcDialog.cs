@@ -178,8 +178,8 @@ public static class UcDialog
         var panel = new StackPanel();
         var card = new Border
         {
-            Background = (Brush)new SolidColorBrush(Color.FromRgb(0xF2, 0xF7, 0xFD)),
-            BorderBrush = (Brush)new SolidColorBrush(Color.FromRgb(0xD6, 0xE6, 0xF7)),
+            Background = new SolidColorBrush(Color.FromRgb(0xF2, 0xF7, 0xFD)),
+            BorderBrush = new SolidColorBrush(Color.FromRgb(0xD6, 0xE6, 0xF7)),
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(10),
             Padding = new Thickness(14, 10, 14, 10),
@@ -196,7 +196,7 @@ public static class UcDialog
         idStack.Children.Add(new TextBlock
         {
             Text = viewerIdPretty, FontSize = 22, FontWeight = FontWeights.Bold,
-            Foreground = (Brush)new SolidColorBrush(Color.FromRgb(0x0B, 0x5C, 0xAD)),
+            Foreground = new SolidColorBrush(Color.FromRgb(0x0B, 0x5C, 0xAD)),
         });
         var codeStack = new StackPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
         codeStack.Children.Add(new TextBlock

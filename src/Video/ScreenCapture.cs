@@ -100,7 +100,7 @@ public sealed class DesktopDuplicationSource : IScreenSource
         IDXGIOutput? output = null;
         for (uint a = 0; output == null && factory.EnumAdapters1(a, out var candidateAdapter).Success; a++)
         {
-            for (int i = 0; candidateAdapter.EnumOutputs((uint)i, out var candidate).Success; i++)
+            for (uint i = 0; candidateAdapter.EnumOutputs(i, out var candidate).Success; i++)
             {
                 // Only the matching output is kept. Every other enumerated output is disposed right
                 // away.
