@@ -252,8 +252,8 @@ internal sealed class MfH264Encoder : IDisposable
 
             // Streaming must begin only after the event thread is running, since an async MFT may
             // post its first NeedInput events right away.
-            _transform.ProcessMessage(TMessageType.NotifyBeginStreaming, UIntPtr.Zero);
-            _transform.ProcessMessage(TMessageType.NotifyStartOfStream, UIntPtr.Zero);
+            _transform.ProcessMessage(TMessageType.MessageNotifyBeginStreaming, UIntPtr.Zero);
+            _transform.ProcessMessage(TMessageType.MessageNotifyStartOfStream, UIntPtr.Zero);
         }
         catch
         {
@@ -551,7 +551,7 @@ internal sealed class MfH264Encoder : IDisposable
         _disposed = true;
         try
         {
-            _transform.ProcessMessage(TMessageType.NotifyEndStreaming, UIntPtr.Zero);
+            _transform.ProcessMessage(TMessageType.MessageNotifyEndStreaming, UIntPtr.Zero);
         }
         catch
         {

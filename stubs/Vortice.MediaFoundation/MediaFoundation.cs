@@ -30,15 +30,12 @@ public static class MediaFactory
     public static IMFSample MFCreateSample() => throw Unavailable.Error();
 }
 
-/// <summary>MFT_MESSAGE_TYPE; iki yazım da aynı değerlerdir.</summary>
+/// <summary>MFT_MESSAGE_TYPE.</summary>
 public enum TMessageType
 {
-    NotifyBeginStreaming = 0x10000000,
-    NotifyEndStreaming = 0x10000001,
-    NotifyStartOfStream = 0x10000003,
-    MessageNotifyBeginStreaming = NotifyBeginStreaming,
-    MessageNotifyEndStreaming = NotifyEndStreaming,
-    MessageNotifyStartOfStream = NotifyStartOfStream,
+    MessageNotifyBeginStreaming = 0x10000000,
+    MessageNotifyEndStreaming = 0x10000001,
+    MessageNotifyStartOfStream = 0x10000003,
 }
 
 public enum ProcessOutputFlags
